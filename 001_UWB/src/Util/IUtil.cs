@@ -1,0 +1,9 @@
+namespace UWB.Util
+{
+    public interface IUtil
+    {
+        void ScanMediaFiles();
+        void ScanMediaFiles(string path);
+        void CloseApp();
+    }
+}
