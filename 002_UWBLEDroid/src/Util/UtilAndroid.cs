@@ -4,11 +4,10 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
-using Android.Util;
-using Android.Views;
-using Android.Widget;
 using Android.Media;
 using UWB.Util;
+
+[assembly: Xamarin.Forms.Dependency(typeof(UWB.LE.Droid.Util.UtilAndroid))]
 
 namespace UWB.LE.Droid.Util
 {
