@@ -137,7 +137,7 @@ namespace UWB.LE
         private double[] GetSelectFIR()
         {
             string[] JsonFiles = { "UWB.LE.Resource.FIR_0.2_7_coeff.json", "UWB.LE.Resource.FIR_0.8_3.5_coeff.json", "UWB.LE.Resource.FIR_0.2_10.0_coeff.json" };
-            using (var stream = new StreamReader(typeof(MainPage).GetTypeInfo().Assembly.GetManifestResourceStream(JsonFiles[2])))
+            using (var stream = new StreamReader(typeof(MainPage).GetTypeInfo().Assembly.GetManifestResourceStream(JsonFiles[AppData.Setting.FIRIndex])))
             {
                 var jsonString = stream.ReadToEnd();
                 return JsonConvert.DeserializeObject<List<double>>(jsonString).ToArray();
