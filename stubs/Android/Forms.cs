@@ -26,7 +26,12 @@ namespace Xamarin.Forms
             MessagingCenter.Subscribe<Page, AlertArguments>(activity, Page.AlertSignalName, (page, alert) =>
             {
                 Console.WriteLine("alert: " + alert.Title + ": " + alert.Message + " [" + (alert.Accept ?? alert.Cancel) + "]");
-                Device.BeginInvokeOnMainThread(() => alert.SetResult(alert.Accept != null));
+                // A person takes a moment to read the alert and press its button.
+                Device.StartTimer(TimeSpan.FromMilliseconds(300), () =>
+                {
+                    alert.SetResult(alert.Accept != null);
+                    return false;
+                });
             });
         }
     }

@@ -24,6 +24,8 @@ namespace Android
         static int Main()
         {
             Directory.CreateDirectory("/mnt/sdcard/Download");
+            // The app's own folder, where MyDocuments points.
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
             var stdin = Console.In;
             new Thread(() =>
             {
@@ -53,7 +55,7 @@ namespace Android
                 Command(line.Trim());
                 if (_closed)
                     break;
-                Looper.Run(TimeSpan.FromMilliseconds(200));
+                Looper.Run(TimeSpan.FromMilliseconds(500));
                 PrintScreen();
             }
 
@@ -120,7 +122,8 @@ namespace Android
                     return;
                 case "wait":
                     if (double.TryParse(name, out var seconds))
-                        Looper.Run(TimeSpan.FromSeconds(seconds));
+                        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end && !_closed;)
+                            Looper.Run(TimeSpan.FromMilliseconds(50));
                     else
                         Console.WriteLine("wait takes seconds.");
                     return;
