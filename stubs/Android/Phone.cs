@@ -19,7 +19,7 @@ namespace Android
     {
         public static readonly Looper Looper = new Looper();
         static readonly BlockingCollection<string> Input = new BlockingCollection<string>();
-        static bool _closed;
+        static volatile bool _closed;
 
         static int Main()
         {
