@@ -104,7 +104,7 @@ namespace Plugin.BLE
 
     class Device : IDevice
     {
-        public static readonly Guid UartService = Guid.Parse("6E400001-B5A3-F393-E0A9-E50E24DCCA9E");
+        static readonly Guid UartService = Guid.Parse("6E400001-B5A3-F393-E0A9-E50E24DCCA9E");
         readonly string _file;
         Service _service;
         CancellationTokenSource _stream;
