@@ -76,6 +76,19 @@ namespace UWB.LE.Tests
 
             UWBSignal.SpatialFrequencyPVClear();
             Assert.Equal(-1, UWBSignal.SpatialFrequencyPV(Sine(1.2, 5, 20), 64, 100, 0.5, 3.0));
+
+            // A fast heartbeat: each peak and valley is compared with the one before it, not with a sample after it.
+            UWBSignal.SpatialFrequencyPVClear();
+            Assert.InRange(UWBSignal.SpatialFrequencyPV(Sine(2.9, 5), 64, 100, 0.5, 3.0), 170, 180);
+        }
+
+        [Fact]
+        public void SpectrumFrequencyFindsAPeakAtTheLowestIndexes()
+        {
+            // 64 bins at 64 samples a second: bin i is i Hz, 60·i a minute.
+            var spectrum = new double[64];
+            spectrum[1] = 1;
+            Assert.Equal(60, UWBSignal.SpectrumFrequencyP(spectrum, 64, 30, 240));
         }
 
         [Fact]

@@ -199,8 +199,8 @@ namespace UWB.Signal
                             }
 
                             modePV++;
-                            i += idxLRead;
                             valuePrev = signals[i];
+                            i += idxLRead;
                         }
                         break;
 
@@ -216,8 +216,8 @@ namespace UWB.Signal
                             {
                                 pick.Add(i);
                                 modePV++;
-                                i += idxLRead;
                                 valuePrev = signals[i];
+                                i += idxLRead;
                             }
                         }
                         break;
@@ -306,11 +306,11 @@ namespace UWB.Signal
             int freqMaxIdx1 = freqMaxIdx / 2;
             int freqMaxIdx3 = freqMaxIdx / 3;
             double freqMaxAmpH = spectrum[freqMaxIdx] * 1 / 2;
-            if (spectrum[freqMaxIdx3] > freqMaxAmpH || spectrum[freqMaxIdx3 - 1] > freqMaxAmpH || spectrum[freqMaxIdx3 + 1] > freqMaxAmpH)
+            if (freqMaxIdx3 > 0 && (spectrum[freqMaxIdx3] > freqMaxAmpH || spectrum[freqMaxIdx3 - 1] > freqMaxAmpH || spectrum[freqMaxIdx3 + 1] > freqMaxAmpH))
             {
                 freqMaxIdx = freqMaxIdx3;
             }
-            else if (spectrum[freqMaxIdx1] > freqMaxAmpH || spectrum[freqMaxIdx1 - 1] > freqMaxAmpH || spectrum[freqMaxIdx1 + 1] > freqMaxAmpH)
+            else if (freqMaxIdx1 > 0 && (spectrum[freqMaxIdx1] > freqMaxAmpH || spectrum[freqMaxIdx1 - 1] > freqMaxAmpH || spectrum[freqMaxIdx1 + 1] > freqMaxAmpH))
             {
                 freqMaxIdx = freqMaxIdx1;
             }
