@@ -139,12 +139,13 @@ namespace UWB.LE.Tests
             var phone = new Phone { Devices = "Flat-03=" + flat };
             var before = Phone.Files("txt");
             var output = phone.Run("tap btnSetting", "type entMeasureTime 30", "pick pickerFIR 1", "switch swEnableAutoCorrelation off", "back",
-                "tap btnBluetooth", "row 0", "wait 2", "quit");
+                "tap btnBluetooth", "row 0", "wait 2", "tap btnSetting", "back", "wait 1", "quit");
 
             Assert.Equal("hidden", Phone.View(output, "stackSN", "tap btnBluetooth"));
             var saved = File.ReadAllText(Path.Combine(phone.Home, "Documents", "UWBSetting.data"));
             Assert.Contains("\"MeasureTime\":30,\"FIRIndex\":1,\"EnableAutoCorrelation\":false", saved);
 
+            // Settings opened while connected leave the connection and its files as they are.
             // A constant 1500 through the chosen 0.8-3.5 Hz filter: the first packet is 1500 times its running sum.
             var coeffs = JsonConvert.DeserializeObject<List<double>>(new StreamReader(typeof(App).Assembly.GetManifestResourceStream("UWB.LE.Resource.FIR_0.8_3.5_coeff.json")).ReadToEnd());
             var fir = File.ReadAllLines(Phone.Files("txt").Except(before).Single(f => f.EndsWith("-fir.txt"))).Take(64).Select(double.Parse).ToList();

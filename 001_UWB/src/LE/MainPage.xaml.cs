@@ -231,6 +231,7 @@ namespace UWB.LE
             var txt = lblHeartRate.Text;
             lblHeartRate.Text = "---";
             lblHeartRate.Text = txt;
+            if (UWBDevice != null && UWBDevice.State == DeviceState.Connected) return;
             btnBluetooth.TextColor = Color.Red;
 
             if (UWBDevice == null)
