@@ -34,8 +34,8 @@ namespace UWB.LE.Pages
 
             RefreshDevice();
 
-            // The Scan button is hidden during a scan, so it is normally clicked only after the
-            // timeout handler has removed these handlers.
+            // The Scan button is hidden during a scan, so it is clicked only after the timeout
+            // handler, or a scan that failed to start, has removed these handlers.
             btnScan.Clicked += (s, e) => {
                 adapter.DeviceDiscovered += Adapter_DeviceDiscovered;
                 adapter.ScanTimeoutElapsed += Adapter_ScanTimeoutElapsed;
@@ -102,6 +102,8 @@ namespace UWB.LE.Pages
             }
             catch
             {
+                adapter.DeviceDiscovered -= Adapter_DeviceDiscovered;
+                adapter.ScanTimeoutElapsed -= Adapter_ScanTimeoutElapsed;
                 indBluetooth.IsVisible = false;
                 indBluetooth.IsRunning = false;
                 btnScan.IsVisible = true;
