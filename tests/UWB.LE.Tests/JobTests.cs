@@ -63,6 +63,20 @@ namespace UWB.LE.Tests
             var written = Phone.Files("txt").Except(before).ToList();
             Assert.Equal(2, written.Count);
             Assert.All(written, f => Assert.InRange(File.ReadAllLines(f).Length, 15 * 64, 20 * 64));
+
+            // Where the samples cannot be written they are lost, but the app goes on.
+            var txt = Path.Combine(Phone.Storage, "txt");
+            Directory.Move(txt, txt + ".kept");
+            File.WriteAllText(txt, "");
+            try
+            {
+                Assert.Contains("lblHeartRate: label \"0\", IndianRed", new Phone().Run("tap btnBluetooth", "row 0", "wait 2", "quit"));
+            }
+            finally
+            {
+                File.Delete(txt);
+                Directory.Move(txt + ".kept", txt);
+            }
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace UWB.Util
 {
     class UWBStorage
     {
-        public async static void AppendFile(string fileName, char[] data)
+        public async static Task AppendFile(string fileName, char[] data)
         {
             string path = "/mnt/sdcard/Download";
             IFolder folder = await FileSystem.Current.GetFolderFromPathAsync(path);
@@ -29,7 +29,7 @@ namespace UWB.Util
             }
         }
 
-        public async static void AppendTextFile(string fileName, ushort[] data)
+        public async static Task AppendTextFile(string fileName, ushort[] data)
         {
             string path = "/mnt/sdcard/Download";
             IFolder folder = await FileSystem.Current.GetFolderFromPathAsync(path);
@@ -49,7 +49,7 @@ namespace UWB.Util
             }
         }
 
-        public async static void AppendTextFile(string fileName, short[] data)
+        public async static Task AppendTextFile(string fileName, short[] data)
         {
             string path = "/mnt/sdcard/Download";
             IFolder folder = await FileSystem.Current.GetFolderFromPathAsync(path);
@@ -69,7 +69,7 @@ namespace UWB.Util
             }
         }
 
-        public async static void AppendTextFile(string fileName, double[] data)
+        public async static Task AppendTextFile(string fileName, double[] data)
         {
             string path = "/mnt/sdcard/Download";
             IFolder folder = await FileSystem.Current.GetFolderFromPathAsync(path);
@@ -89,7 +89,7 @@ namespace UWB.Util
             }
         }
 
-        public async static void AppendTextFile(string subPath, string fileName, double[] data)
+        public async static Task AppendTextFile(string subPath, string fileName, double[] data)
         {
             string path = "/mnt/sdcard/Download";
             IFolder folder = await FileSystem.Current.GetFolderFromPathAsync(path);
@@ -109,7 +109,7 @@ namespace UWB.Util
             }
         }
 
-        public async static void WriteTextFile(string subPath, string fileName, string data)
+        public async static Task WriteTextFile(string subPath, string fileName, string data)
         {
             string path = "/mnt/sdcard/Download";
             IFolder folder = await FileSystem.Current.GetFolderFromPathAsync(path);
@@ -118,6 +118,7 @@ namespace UWB.Util
             IFile file = await folder3.CreateFileAsync(fileName, CreationCollisionOption.OpenIfExists);
 
             Stream stream = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite).ConfigureAwait(false);
+            stream.SetLength(0);
             using (StreamWriter sw = new StreamWriter(stream, Encoding.ASCII))
             {
                 await sw.WriteLineAsync(data);
