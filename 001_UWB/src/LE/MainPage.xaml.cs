@@ -195,8 +195,11 @@ namespace UWB.LE
                     bMeasure = false;
                     var filename = DateTime.Now.ToString("yyyy.MM.dd-HH.mm.ss");
                     filename = "ID-" + entPatientID.Text + "-" + filename + ".txt";
-                    UWBStorage.AppendTextFile("input", filename, _WaveRaw.TakeLast(_uwbSampleRate * MeasureTime).ToArray());
-                    UWBStorage.AppendTextFile("auto-correlation", filename, _WaveCorrs.TakeLast(MeasureTime).ToArray());
+                    lock (_uwbUpdateLocker)
+                    {
+                        UWBStorage.AppendTextFile("input", filename, _WaveRaw.TakeLast(_uwbSampleRate * MeasureTime).ToArray());
+                        UWBStorage.AppendTextFile("auto-correlation", filename, _WaveCorrs.TakeLast(MeasureTime).ToArray());
+                    }
 
                     var util = DependencyService.Get<IUtil>();
                     Device.StartTimer(new TimeSpan(0, 0, 0, 0, 1000), () =>
@@ -537,7 +540,7 @@ namespace UWB.LE
                 _uwbPackets.RemoveAt(0);
 
             _uwbHeartWave0 = UWBPacketParse.WaveFromPackagesAsDouble(_uwbPackets);
-            _WaveRaw.AddRange(_uwbHeartWave0.TakeLast(_uwbSampleRate));
+            lock (_uwbUpdateLocker) _WaveRaw.AddRange(_uwbHeartWave0.TakeLast(_uwbSampleRate));
             lock (_uwbUpdateLocker)
             {
 
