@@ -540,9 +540,9 @@ namespace UWB.LE
                 _uwbPackets.RemoveAt(0);
 
             _uwbHeartWave0 = UWBPacketParse.WaveFromPackagesAsDouble(_uwbPackets);
-            lock (_uwbUpdateLocker) _WaveRaw.AddRange(_uwbHeartWave0.TakeLast(_uwbSampleRate));
             lock (_uwbUpdateLocker)
             {
+                _WaveRaw.AddRange(_uwbHeartWave0.TakeLast(_uwbSampleRate));
 
                 if (_uwbHeartWave == null || _uwbHeartWave0.Length < _uwbBreathFIRCoefs.Length) _uwbHeartWave = UWBSignal.FIR(_uwbHeartFIRCoefs, _uwbHeartWave0);
                 else
