@@ -264,9 +264,8 @@ namespace UWB.LE
                 UWBSetting.RecentBtAddressUWB = UWBDevice.NativeDevice.ToString();
                 bConnected = true;
             }
-            catch (Exception ex)
+            catch
             {
-                var msg = ex.Message;
                 await adapter.DisconnectDeviceAsync(UWBDevice);
                 UWBDevice = null;
             }
@@ -382,9 +381,8 @@ namespace UWB.LE
                     await adapter?.ConnectToDeviceAsync(UWBDevice);
                     bBleConnected = true;
                 }
-                catch (Exception ex)
+                catch
                 {
-                    var msg = ex.Message;
                 }
                 await SetBleConnection(UWBDevice);
 
