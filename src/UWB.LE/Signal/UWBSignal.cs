@@ -303,16 +303,16 @@ namespace UWB.Signal
                 }
             }
 
-            int freqMaxIdx1 = freqMaxIdx / 2;
+            int freqMaxIdx2 = freqMaxIdx / 2;
             int freqMaxIdx3 = freqMaxIdx / 3;
             double freqMaxAmpH = spectrum[freqMaxIdx] * 1 / 2;
             if (freqMaxIdx3 > 0 && (spectrum[freqMaxIdx3] > freqMaxAmpH || spectrum[freqMaxIdx3 - 1] > freqMaxAmpH || spectrum[freqMaxIdx3 + 1] > freqMaxAmpH))
             {
                 freqMaxIdx = freqMaxIdx3;
             }
-            else if (freqMaxIdx1 > 0 && (spectrum[freqMaxIdx1] > freqMaxAmpH || spectrum[freqMaxIdx1 - 1] > freqMaxAmpH || spectrum[freqMaxIdx1 + 1] > freqMaxAmpH))
+            else if (freqMaxIdx2 > 0 && (spectrum[freqMaxIdx2] > freqMaxAmpH || spectrum[freqMaxIdx2 - 1] > freqMaxAmpH || spectrum[freqMaxIdx2 + 1] > freqMaxAmpH))
             {
-                freqMaxIdx = freqMaxIdx1;
+                freqMaxIdx = freqMaxIdx2;
             }
 
             double halfMaxAmp = freqMaxAmp / 2;
