@@ -473,7 +473,7 @@ namespace UWB.LE
             _LoadFilePackets = new List<UWBPacket>();
             try
             {
-                // 1. static 64 lines/packet 
+                // static 64 lines/packet
                 for (int x = 0; x < totalLines; x++)
                 {
                     var packet = new UWBPacket();
