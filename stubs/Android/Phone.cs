@@ -26,6 +26,7 @@ namespace Android
             Directory.CreateDirectory("/mnt/sdcard/Download");
             // The app's own folder, where MyDocuments points.
             Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
+            SynchronizationContext.SetSynchronizationContext(Looper);
             var stdin = Console.In;
             new Thread(() =>
             {
@@ -34,7 +35,6 @@ namespace Android
                 Input.CompleteAdding();
             }) { IsBackground = true }.Start();
             Console.SetIn(new InputReader());
-            SynchronizationContext.SetSynchronizationContext(Looper);
 
             var launcher = Assembly.GetEntryAssembly().GetTypes()
                 .First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
